@@ -33,6 +33,8 @@ internal sealed partial class GameUpdater
 
     public async Task<(string Name, bool Restart)> UpdateAsync(IProgress<ProgressReport> progress)
     {
+        RecoverInterruptedInstall();
+
         var current = ReadMetadata<InstalledManifest>(Path.Combine(Root, PackageFileName));
         var m = current ?? ReadMetadata<InstalledManifest>(Path.Combine(Root, Keys.PackageManifestFileName));
         using var http = CreateClient();
@@ -218,9 +220,11 @@ internal sealed partial class GameUpdater
         }
         catch
         {
-            // On any failure the new files are deleted and the backups moved back before the
-            // exception is rethrown to the caller.
+            // On any failure the new files are deleted and the backups moved back, then the work
+            // folder with its journal is removed so the next check does not roll back again,
+            // before the exception is rethrown to the caller.
             RollbackInstall(session, recoveryDirectory);
+            Cleanup();
             throw;
         }
     }
