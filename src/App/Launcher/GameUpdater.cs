@@ -12,7 +12,7 @@ namespace App.Launcher;
 internal sealed partial class GameUpdater
 {
     private const string ManifestUrl = "https://launcher-host.example/Launcher_WinUI/launcher-channel.json";
-    private const string TargetAppName = "TLK_Launcher.exe";
+    internal const string TargetAppName = "TLK_Launcher.exe";
     private const string ProtectedProcessName = "TheLastKingdom.exe";
     private const string MetadataFileName = ".launcher-update";
     private const string PackageFileName = "launcher-package.json";
@@ -24,7 +24,7 @@ internal sealed partial class GameUpdater
         WriteIndented = true
     };
 
-    private static string ExecutableDirectory =>
+    internal static string ExecutableDirectory =>
         Path.GetDirectoryName(Environment.ProcessPath) ?? AppContext.BaseDirectory;
 
     private string Work => Path.Combine(Root, MetadataFileName);
