@@ -471,7 +471,7 @@ internal sealed partial class GameUpdater
 
         foreach (var source in Directory.GetFiles(
                      recoveryDirectory,
-                     LauncherMessages.g(),
+                     LauncherMessages.AllFilesPattern(),
                      SearchOption.AllDirectories))
         {
             var target = SafeCombine(

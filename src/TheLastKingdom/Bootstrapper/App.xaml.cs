@@ -17,7 +17,7 @@ namespace TheLastKingdom.Bootstrapper
         }
         protected override void OnLaunched(LaunchActivatedEventArgs args)
         {
-            _mutex = new Mutex(true, LauncherMessages.GetString2(), out var isNew);
+            _mutex = new Mutex(true, LauncherMessages.SingleInstanceMutexName(), out var isNew);
             // isNew is false when another running copy already created this named mutex, so this
             // copy exits without opening a window.
             if (!isNew)
