@@ -36,7 +36,7 @@ internal sealed partial class GameUpdater
         RecoverInterruptedInstall();
 
         var current = ReadMetadata<InstalledManifest>(Path.Combine(Root, PackageFileName));
-        var m = current ?? ReadMetadata<InstalledManifest>(Path.Combine(Root, Keys.PackageManifestFileName));
+        var installed = current ?? ReadMetadata<InstalledManifest>(Path.Combine(Root, Keys.PackageManifestFileName));
         using var http = CreateClient();
 
         progress.Report(new ProgressReport("Checking launcher updates", "Loading manifest…"));
@@ -45,7 +45,7 @@ internal sealed partial class GameUpdater
                       ?? throw new InvalidDataException("Manifest is empty.");
         ValidateRelease(release);
 
-        if (m == null || !string.Equals(m.ReleaseId, release.ReleaseId, StringComparison.OrdinalIgnoreCase))
+        if (installed == null || !string.Equals(installed.ReleaseId, release.ReleaseId, StringComparison.OrdinalIgnoreCase))
         {
             await ApplyAsync(release, current, progress).ConfigureAwait(false);
             return ("Update", true);
@@ -125,7 +125,7 @@ internal sealed partial class GameUpdater
 
         // Both sides are parsed from hex and compared in fixed time; a malformed hex string makes
         // the comparison false rather than throwing.
-        if (!ArrayEquals(actualHash, release.Sha256))
+        if (!HashEquals(actualHash, release.Sha256))
             throw new InvalidDataException(Loc.UpdateHashMismatch);
 
         // Extraction runs only after the hash matches, so entry names from an unverified archive
@@ -287,7 +287,7 @@ internal sealed partial class GameUpdater
             .ToLowerInvariant();
     }
 
-    private static bool ArrayEquals(string actual, string expected)
+    private static bool HashEquals(string actual, string expected)
     {
         try
         {
@@ -354,7 +354,7 @@ internal sealed partial class GameUpdater
             // archive that are not listed are never moved into place.
             if (!File.Exists(path) ||
                 new FileInfo(path).Length != file.Size ||
-                !ArrayEquals(ComputeSha256(path), file.Sha256))
+                !HashEquals(ComputeSha256(path), file.Sha256))
             {
                 throw new InvalidDataException(Loc.Fmt(Loc.UpdateValidationFailed, normalized));
             }
