@@ -27,7 +27,7 @@ public sealed class GameUpdaterTests : IDisposable
         Assert.Equal(("Update", true), await Update());
         Assert.Equal("v1", Read(Launcher));
         Assert.Equal("old", Read("old.txt"));
-        Assert.Equal("r1", JsonSerializer.Deserialize<InstalledManifest>(Read(Keys.PackageManifestFileName))!.ReleaseId);
+        Assert.Equal("r1", JsonSerializer.Deserialize<InstalledManifest>(Read(Keys.InstalledManifestFileName))!.ReleaseId);
         Assert.False(Directory.Exists(Work));
 
         Assert.Equal(("Validated", false), await Update());
@@ -75,7 +75,7 @@ public sealed class GameUpdaterTests : IDisposable
         Assert.Equal("v1", Read(Launcher));
         Assert.False(File.Exists(Path.Combine(Root, "..", "escape.txt")));
         Assert.False(File.Exists(Path.Combine(Root, "other.exe")));
-        Assert.Equal("r1", JsonSerializer.Deserialize<InstalledManifest>(Read(Keys.PackageManifestFileName))!.ReleaseId);
+        Assert.Equal("r1", JsonSerializer.Deserialize<InstalledManifest>(Read(Keys.InstalledManifestFileName))!.ReleaseId);
     }
 
     [Fact]
@@ -129,7 +129,7 @@ public sealed class GameUpdaterTests : IDisposable
 
     public void Dispose()
     {
-        foreach (var name in new[] { Launcher, "old.txt", "new.txt", "blocker", Keys.PackageManifestFileName, Keys.UpdaterLogFileName })
+        foreach (var name in new[] { Launcher, "old.txt", "new.txt", "blocker", Keys.InstalledManifestFileName, Keys.UpdaterLogFileName })
             File.Delete(Path.Combine(Root, name));
         if (Directory.Exists(Work))
             Directory.Delete(Work, true);
@@ -158,7 +158,7 @@ public sealed class GameUpdaterTests : IDisposable
                 using var entry = zip.CreateEntry(path).Open();
                 entry.Write(data);
             }
-            using var manifestEntry = zip.CreateEntry(Keys.InstalledPackageManifestFileName).Open();
+            using var manifestEntry = zip.CreateEntry(Keys.ReleaseManifestFileName).Open();
             JsonSerializer.Serialize(manifestEntry, manifest);
         }
 

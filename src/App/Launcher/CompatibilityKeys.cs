@@ -4,9 +4,9 @@ internal static class CompatibilityKeys
 {
     // The installed manifest is written under this name and read back as GameUpdater's
     // PackageFileName, so both must stay equal.
-    public const string PackageManifestFileName = "launcher-package.json";
+    public const string InstalledManifestFileName = "launcher-package.json";
     // The manifest inside a package; it is not one of the package's listed files.
-    public const string InstalledPackageManifestFileName = ".launcher-installed.json";
+    public const string ReleaseManifestFileName = ".launcher-installed.json";
     public const string StagingDirectoryName = "staging";
     public const string RollbackDirectoryName = "rollback";
     public const string PayloadArchiveFileName = "package.zip";

@@ -36,7 +36,7 @@ internal sealed partial class GameUpdater
         RecoverInterruptedInstall();
 
         var current = ReadMetadata<InstalledManifest>(Path.Combine(Root, PackageFileName));
-        var installed = current ?? ReadMetadata<InstalledManifest>(Path.Combine(Root, Keys.PackageManifestFileName));
+        var installed = current ?? ReadMetadata<InstalledManifest>(Path.Combine(Root, Keys.InstalledManifestFileName));
         using var http = CreateClient();
 
         progress.Report(new ProgressReport("Checking launcher updates", "Loading manifest…"));
@@ -132,7 +132,7 @@ internal sealed partial class GameUpdater
         // are never turned into paths on disk.
         ExtractZip(zipPath, staging);
 
-        var newManifest = ReadMetadata<ReleaseManifest>(Path.Combine(staging, Keys.InstalledPackageManifestFileName))
+        var newManifest = ReadMetadata<ReleaseManifest>(Path.Combine(staging, Keys.ReleaseManifestFileName))
                          ?? throw new InvalidDataException(Loc.UpdateNoManifest);
 
         if (newManifest.ReleaseId != release.ReleaseId)
@@ -207,7 +207,7 @@ internal sealed partial class GameUpdater
             // stops earlier, the release id on disk stays unchanged and the next check retries the
             // update.
             WriteMetadata(
-                Path.Combine(Root, Keys.PackageManifestFileName),
+                Path.Combine(Root, Keys.InstalledManifestFileName),
                 new InstalledManifest
                 {
                     ReleaseId = release.ReleaseId,
