@@ -8,7 +8,7 @@ namespace TheLastKingdom.Bootstrapper
     /// </summary>
     public partial class App : Application
     {
-        private Microsoft.UI.Xaml.Window _window;
+        private Window _window;
         private Mutex _mutex;
         public App()
         {
